@@ -6,10 +6,7 @@ using System.Threading.Tasks;
 using Torritix.Client.Framework.Helper;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
-using Torritix.Client.Framework.Common.Exceptions;
-using Torritix.Client.Framework.Common.PluginMangement;
 using Torritix.Client.Framework.Common.PluginConditions;
-using Torritix.Client.Framework.Common.Policies;
 using Torritix.Client.Framework.Helper.Extensions;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.Client.Framework.Interfaces.AgentEvents;
@@ -19,7 +16,6 @@ using Torritix.Genoa.Agent.Plugin.Common.Interfaces;
 using Torritix.Genoa.Agent.Plugin.Common.Utilities;
 using Torritix.SaInsights.Agent.Plugin.AutoConfig.Interfaces;
 using Torritix.SupportAssist.Client.Plugin.ProxyApi.Contracts;
-using Torritix.Client.Framework.Security.Interfaces;
 using Torritix.Genoa.Agent.Interfaces;
 using System.IO;
 
