@@ -95,11 +95,9 @@ namespace Tests
         /// <summary>
         /// Sets the first registration id fetch to run this many milliseconds after device-manager-ready.
         /// </summary>
-        public void FetchAfter(int ms) =>
-            typeof(SaAutoConfigPlugin).GetField("_regIdInitialLoaderIntervalMs", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Plugin, ms);
+        public void FetchAfter(int ms) => Field("_regIdInitialLoaderIntervalMs").SetValue(Plugin, ms);
 
-        public object Private(string field) =>
-            typeof(SaAutoConfigPlugin).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin);
+        public object Private(string name) => Field(name).GetValue(Plugin);
 
         public void Ready() => Agent.RaiseEvent(DeviceManagerReady, Agent, EventManagerArgs.Empty);
 
@@ -120,6 +118,8 @@ namespace Tests
 
             Assert.True(condition());
         }
+
+        private static FieldInfo Field(string name) => typeof(SaAutoConfigPlugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
 
         public void Dispose()
         {
