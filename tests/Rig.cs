@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -81,7 +80,7 @@ namespace Tests
         public string StartTenancy(params string[] tenants)
         {
             string address = FreeAddress();
-            Tenancy = new TenancyService(address, tenants.Select(t => t.Split('=')).ToDictionary(p => p[0], p => p[1]), Console.Out);
+            Tenancy = new TenancyService(address, tenants, Console.Out);
             SetInstall("BaseUri", address);
             return address;
         }

@@ -20,11 +20,11 @@ namespace Stubs
         private readonly string prefix;
         private readonly TextWriter log;
 
-        public TenancyService(string prefix, IDictionary<string, string> tenants, TextWriter log)
+        public TenancyService(string prefix, IEnumerable<string> tenants, TextWriter log)
         {
             this.prefix = prefix;
             this.log = log;
-            Tenants = tenants;
+            Tenants = tenants.Select(t => t.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
             listener.Prefixes.Add(prefix);
             listener.Start();
             Task.Run(Serve);
@@ -34,10 +34,9 @@ namespace Stubs
 
         public static void Main(string[] args)
         {
-            var tenants = args.Skip(1).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
-            using (new TenancyService(args[0], tenants, Console.Out))
+            using (var service = new TenancyService(args[0], args.Skip(1), Console.Out))
             {
-                Console.WriteLine($"Tenancy stand-in listening on {args[0]} for {string.Join(", ", tenants)}");
+                Console.WriteLine($"Tenancy stand-in listening on {args[0]} for {string.Join(", ", service.Tenants)}");
                 Thread.Sleep(Timeout.Infinite);
             }
         }
