@@ -31,6 +31,7 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
         private readonly string regValueEntropy = "Entropy";
         private readonly string regValueInstallBaseUri = "BaseUri";
         private readonly string regValueApiPath = "ApiPath";
+        private readonly string cacheValueRegistrationBaseUri = "RegistrationBaseUri";
         private const string defaultRegistrationApiPath = "satenancy/TenantRegister/VerifyTenant";
 
         private string apiPath;
@@ -151,8 +152,8 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
                 {
                     saAutoCfgDataUtility.SaveData(nameof(autoCfgResponse.Name), autoCfgResponse.Name);
                     saAutoCfgDataUtility.SaveData(nameof(autoCfgResponse.ApiKey), autoCfgResponse.ApiKey);
-                    // Stored under the same "BaseUri" name SetupBaseUri reads back, so the service
-                    // address returned here replaces the install address on later runs.
+                    // The Insights address; SetupBaseUri keeps the registration address under its
+                    // own name, so later registrations still go to the registration server.
                     saAutoCfgDataUtility.SaveData("BaseUri", autoCfgResponse.InsightsBaseUri);
                     // Blank or whitespace proxy values are saved as an empty string, never as
                     // null.
@@ -185,7 +186,7 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
                 Logger?.Info($"{nameof(SetupBaseUri)}: Successfully pulled BaseUri : {baseUri} from registry and storing to persistent store.");
 
                 //save it
-                saAutoCfgDataUtility.SaveData("BaseUri", baseUri);
+                saAutoCfgDataUtility.SaveData(cacheValueRegistrationBaseUri, baseUri);
                 // Throws on a malformed address; SetupDeviceManager catches it and returns false.
                 BaseUri = new Uri(baseUri);
 
@@ -193,7 +194,7 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
             }
 
             //If previously set, grab it
-            baseUri = saAutoCfgDataUtility.LoadData<string>("BaseUri");
+            baseUri = saAutoCfgDataUtility.LoadData<string>(cacheValueRegistrationBaseUri);
             if (!string.IsNullOrWhiteSpace(baseUri))
             {
                 Logger?.Trace($"{nameof(SetupBaseUri)}: Pulling BaseUri from persistent store.");

@@ -163,11 +163,11 @@ public sealed class SaAutoConfigPlugin
     {
         this.Agent.UnregisterForEvent("{0C8444C4-22DF-4C24-86DE-0198B828DEEF}", OnPowerBroadcastEvent);
         this.Agent.UnregisterForEvent("{89A33CD3-4928-4E34-A0EA-7DCF5C27F1D9}", OnDeviceManagerReady);
+        this.ClearRegistrationIdRetryTimer();
+        this.ClearRetryTimer();
 
-        // Inventory is notified before the state changes to Stopped, so the notification still
-        // reports the previous state.
-        this.NotifyInventory();
         SetManagerState(ManagerState.Stopped);
+        this.NotifyInventory();
     }
 
     /// <summary>
@@ -551,10 +551,12 @@ public sealed class SaAutoConfigPlugin
             var message = "LoadInstallationKeyFromRegistry: A new Registration ID was loaded from the registry and saved into local storage.";
             this.Log?.Warning(message);
 
-            // The registry value is deleted before it is saved to local storage. If the save
-            // fails, the ID exists in neither place.
-            this.registryWrapper.DeleteValue(this.regkeyInstallPath, "RegistrationID", false);
+            // The registry value is deleted only once the ID is in local storage.
             this.RegistrationId = RegIdFrom9X;
+            if (this.saAutoCfgDataUtility.SecureSavePluginCache())
+            {
+                this.registryWrapper.DeleteValue(this.regkeyInstallPath, "RegistrationID", false);
+            }
         }
         catch (Exception ex)
         {

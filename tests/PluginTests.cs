@@ -63,11 +63,15 @@ namespace Tests
                 Assert.Contains("[TENANCY] POST /satenancy/TenantRegister/VerifyTenant 200", rig.Log);
                 Assert.Equal("Contoso", rig.Cached("Name"));
                 Assert.NotEmpty(rig.Cached("ApiKey"));
-                Assert.Equal(address, rig.Cached("BaseUri"));
+                Assert.Equal(address + "insights/", rig.Cached("BaseUri"));
                 Assert.Null(rig.Install("BaseUri"));
                 Assert.True(rig.DeviceManager.IsRegistered);
                 Assert.Equal(1, rig.RegisteredEvents);
                 Assert.Contains(Inventory + "Starting", rig.Log);
+
+                // With the Install key gone, a later registration still goes to the tenancy service.
+                rig.DeviceManager.TriggerFreshRegistration("test");
+                Assert.Equal(2, rig.Count("[TENANCY] POST /satenancy/TenantRegister/VerifyTenant 200"));
             }
         }
 
@@ -291,19 +295,26 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_StopUnregistersNotifiesInventoryAndIsStopped()
+        public void J10_StopUnregistersClearsTimersNotifiesInventoryAndIsStopped()
         {
             using (var rig = new Rig())
             {
+                rig.Client.TenantId = "1111";
+                rig.Plugin.RegistrationId = "1111";
+                rig.FetchAfter(200);
                 rig.Ready();
+                Assert.Contains("Retrying device settings pull in 120000 ms.", rig.Log);
 
                 rig.Plugin.Stop();
                 rig.Power(PowerBroadcastStatusChange.Suspend);
+                Thread.Sleep(400);
 
-                Assert.Equal(2, rig.Count(Inventory + "Starting"));
+                Assert.Contains(Inventory + "Stopped", rig.Log);
                 Assert.Contains("INFO The Support Assist Auto Configuration plugin is stopped.", rig.Log);
                 Assert.Equal("Stopped", rig.Plugin.GetAgentPluginInfo().PluginState);
                 Assert.DoesNotContain("Status = Suspend", rig.Log);
+                Assert.False((bool)rig.Private("_regIdSuccessfullyFetchFromSA"));
+                Assert.Null(rig.Private("_deviceRegRetryTimer"));
             }
         }
     }

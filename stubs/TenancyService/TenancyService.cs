@@ -16,6 +16,9 @@ namespace Stubs
     public sealed class TenancyService : IDisposable
     {
         private const string VerifyTenantPath = "satenancy/TenantRegister/VerifyTenant";
+        // The Insights service address handed out with a tenant; it is another service, so this one
+        // answers nothing under it.
+        private const string InsightsPath = "insights/";
         private readonly HttpListener listener = new HttpListener();
         private readonly string prefix;
         private readonly TextWriter log;
@@ -64,13 +67,13 @@ namespace Stubs
         private void Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
             byte[] body = new byte[0];
-            if (request.HttpMethod != "POST" || !request.Url.AbsolutePath.EndsWith(VerifyTenantPath))
+            if (request.HttpMethod != "POST" || !request.Url.AbsolutePath.EndsWith(VerifyTenantPath) || request.Url.AbsolutePath.Contains("/" + InsightsPath))
             {
                 response.StatusCode = 404;
             }
             else if (Tenants.TryGetValue(Decode(request.Headers["authorization"]), out var name))
             {
-                var settings = new AutoConfigResponse { Name = name, ApiKey = Guid.NewGuid().ToString("N"), InsightsBaseUri = prefix, RegistrationGatewayProxyUri = string.Empty };
+                var settings = new AutoConfigResponse { Name = name, ApiKey = Guid.NewGuid().ToString("N"), InsightsBaseUri = prefix + InsightsPath, RegistrationGatewayProxyUri = string.Empty };
                 body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(settings));
                 response.ContentType = "application/json";
             }
