@@ -16,7 +16,7 @@ namespace Tests
         private const string Inventory = "Inventory {C91D7A0C-F946-46E9-86AB-A4DCFB751FA9}: UpdatePluginStatus Support Assist Auto Configuration Plugin: ";
 
         [Fact]
-        public void J1_StartLogsStartingAndHandlesBothEvents()
+        public void StartLogsStartingAndHandlesBothEvents()
         {
             using (var rig = new Rig())
             {
@@ -32,7 +32,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_PluginInfoComesFromResources()
+        public void PluginInfoComesFromResources()
         {
             using (var rig = new Rig())
             {
@@ -47,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_DeviceManagerReadyImports9xIdAndRegistersWithTenancy()
+        public void DeviceManagerReadyImports9xIdAndRegistersWithTenancy()
         {
             using (var rig = new Rig())
             {
@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_EvaluationWaitsForIdBacksOffOnFailureAndResetsOnSuccess()
+        public void EvaluationWaitsForIdBacksOffOnFailureAndResetsOnSuccess()
         {
             using (var rig = new Rig())
             {
@@ -107,7 +107,7 @@ namespace Tests
         [InlineData("nothing listening")]
         [InlineData("malformed BaseUri")]
         [InlineData("empty body")]
-        public void J5_FailedRegistrationKeepsInstallKeyAndRetries(string failure)
+        public void FailedRegistrationKeepsInstallKeyAndRetries(string failure)
         {
             using (var rig = new Rig())
             using (var listener = new HttpListener())
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_ApiPathFromInstallKeyIsPostedTo()
+        public void ApiPathFromInstallKeyIsPostedTo()
         {
             using (var rig = new Rig())
             {
@@ -162,7 +162,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_FetchedNewIdIsSavedAndRegisteredKeepingEarlierProxy()
+        public void FetchedNewIdIsSavedAndRegisteredKeepingEarlierProxy()
         {
             using (var rig = new Rig())
             {
@@ -181,7 +181,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_ChangedIdTriggersFreshRegistrationAndSameIdChangesNothing()
+        public void ChangedIdTriggersFreshRegistrationAndSameIdChangesNothing()
         {
             using (var rig = new Rig())
             {
@@ -212,7 +212,7 @@ namespace Tests
 
         [Theory]
         [MemberData(nameof(Unavailable))]
-        public void J6_UnavailableClientOrEmptyIdRetriesWithoutSaving(PluginCondition condition, string tenantId)
+        public void UnavailableClientOrEmptyIdRetriesWithoutSaving(PluginCondition condition, string tenantId)
         {
             using (var rig = new Rig())
             {
@@ -228,7 +228,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_MissingClientStopsFetching()
+        public void MissingClientStopsFetching()
         {
             using (var rig = new Rig(withClient: false))
             {
@@ -243,7 +243,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_IdAndProxyAreReadBackByNewInstance()
+        public void IdAndProxyAreReadBackByNewInstance()
         {
             using (var rig = new Rig())
             {
@@ -258,7 +258,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_SuspendStopsFetchAndResumeRearmsItUntilIdFetched()
+        public void SuspendStopsFetchAndResumeRearmsItUntilIdFetched()
         {
             using (var rig = new Rig())
             {
@@ -280,7 +280,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_InventoryGetsPluginStatusOnceNotifierIsMade()
+        public void InventoryGetsPluginStatusOnceNotifierIsMade()
         {
             using (var rig = new Rig())
             {
@@ -295,7 +295,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_StopUnregistersClearsTimersNotifiesInventoryAndIsStopped()
+        public void StopUnregistersClearsTimersNotifiesInventoryAndIsStopped()
         {
             using (var rig = new Rig())
             {
