@@ -1,4 +1,3 @@
-using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Helper.Extensions;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.Client.Framework.Plugin.Communication.Rest;
@@ -12,7 +11,6 @@ using Newtonsoft.Json;
 using RestSharp;
 using System;
 using System.Security;
-using ISaPluginDataUtility = Torritix.Genoa.Agent.Plugin.Common.Utilities.IPluginDataUtility;
 
 namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
 {
@@ -221,11 +219,11 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
         {
             try
             {
-                using (var tenant = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regkeyPath, true))
+                using (var tenant = Registry.LocalMachine.OpenSubKey(regkeyPath, true))
                 {
                     if (tenant != null)
                     {
-                        using (var keyToDel = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regkeyInstallPath, true))
+                        using (var keyToDel = Registry.LocalMachine.OpenSubKey(regkeyInstallPath, true))
                         {
                             if (keyToDel != null)
                             {

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Torritix.Genoa.Agent.Plugin.Common.Utilities;
 using Torritix.SupportAssist.Client.DomainModel;
-using Torritix.SupportAssist.Client.Plugin.ProxyApi.Contracts;
 using System.Xml.Serialization;
 
 namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
@@ -10,7 +9,7 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
     /// Serialised as XML under the SaAutoConfigData root; the element names are the stored format,
     /// so renaming them loses cached values.
     /// </summary>
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    [ExcludeFromCodeCoverage]
     [XmlRoot("SaAutoConfigData")]
     public sealed class SaAutoConfigData : IPluginData
     {

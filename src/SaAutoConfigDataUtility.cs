@@ -1,7 +1,5 @@
-using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.Genoa.Agent.Plugin.Common.Utilities;
-using System.Xml.Serialization;
 
 namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
 {

@@ -13,7 +13,6 @@ using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent.Plugin.Common;
 using Torritix.Genoa.Agent.Plugin.Common.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common.Interfaces;
-using Torritix.Genoa.Agent.Plugin.Common.Utilities;
 using Torritix.SaInsights.Agent.Plugin.AutoConfig.Interfaces;
 using Torritix.SupportAssist.Client.Plugin.ProxyApi.Contracts;
 using Torritix.Genoa.Agent.Interfaces;
@@ -128,7 +127,7 @@ public sealed class SaAutoConfigPlugin
 
         try
         {
-            var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             pluginFileVersion = fvi.FileVersion;
             this.saAutoCfgDataUtility = new SaAutoConfigDataUtility(this.Agent, this.Log);
             this.registryWrapper = RegistryWrapper.LocalMachine;
