@@ -219,9 +219,9 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
         {
             try
             {
-                using (var tenant = Registry.LocalMachine.OpenSubKey(regkeyPath, true))
+                using (var productKey = Registry.LocalMachine.OpenSubKey(regkeyPath, true))
                 {
-                    if (tenant != null)
+                    if (productKey != null)
                     {
                         using (var keyToDel = Registry.LocalMachine.OpenSubKey(regkeyInstallPath, true))
                         {
@@ -229,7 +229,7 @@ namespace Torritix.SaInsights.Agent.Plugin.AutoConfig
                             {
                                 // DeleteSubKeyTree takes a name relative to the opened product
                                 // key, not the full path.
-                                tenant.DeleteSubKeyTree(regkeyInstall);
+                                productKey.DeleteSubKeyTree(regkeyInstall);
                             }
                             else
                             {

@@ -395,7 +395,7 @@ public sealed class SaAutoConfigPlugin
     /// <summary>
     /// Sets the initial timer to retrieve SA Registration Id from SA.
     /// </summary>
-    private void SetRegistrationIdRetryTimer(double _regIdLoaderIntervalMs)
+    private void SetRegistrationIdRetryTimer(double regIdLoaderIntervalMs)
     {
         this.Log?.Trace($"{nameof(SetRegistrationIdRetryTimer)}: Setting Registration ID fetch retry timer.");
 
@@ -407,7 +407,7 @@ public sealed class SaAutoConfigPlugin
                 this.ClearRegistrationIdRetryTimer();
             }
 
-            this._regIdLoaderTimer = new Timer(_regIdLoaderIntervalMs);
+            this._regIdLoaderTimer = new Timer(regIdLoaderIntervalMs);
             // AutoReset is false, so each timer fires once. Further attempts happen only when
             // FetchSAInformation re-arms it.
             this._regIdLoaderTimer.Elapsed += this.FetchSAInformation;
@@ -416,7 +416,7 @@ public sealed class SaAutoConfigPlugin
             this._regIdLoaderTimer.Start();
         }
 
-        var nextFetchAttempt = TimeSpan.FromMilliseconds(_regIdLoaderIntervalMs);
+        var nextFetchAttempt = TimeSpan.FromMilliseconds(regIdLoaderIntervalMs);
 
         // This value only sets the log text. The timer itself counts elapsed time, not wall-clock
         // time.
@@ -539,19 +539,18 @@ public sealed class SaAutoConfigPlugin
             }
 
             // check to see if there is a Registration Id upgraded from 9.x registry
-            var RegIdFrom9X = this.registryWrapper.GetRegKeyString(this.regkeyInstallPath, "RegistrationID", string.Empty);
+            var regIdFrom9X = this.registryWrapper.GetRegKeyString(this.regkeyInstallPath, "RegistrationID", string.Empty);
 
-            if (string.IsNullOrWhiteSpace(RegIdFrom9X))
+            if (string.IsNullOrWhiteSpace(regIdFrom9X))
             {
                 this.Log?.Trace($"{nameof(LoadInstallationKeyFromRegistry)}: Did not find Registration Id in the registry.");
                 return;
             }
 
-            var message = "LoadInstallationKeyFromRegistry: A new Registration ID was loaded from the registry and saved into local storage.";
-            this.Log?.Warning(message);
+            this.Log?.Warning("LoadInstallationKeyFromRegistry: A new Registration ID was loaded from the registry and saved into local storage.");
 
             // The registry value is deleted only once the ID is in local storage.
-            this.RegistrationId = RegIdFrom9X;
+            this.RegistrationId = regIdFrom9X;
             if (this.saAutoCfgDataUtility.SecureSavePluginCache())
             {
                 this.registryWrapper.DeleteValue(this.regkeyInstallPath, "RegistrationID", false);
@@ -901,12 +900,12 @@ public sealed class SaAutoConfigPlugin
             // With DefaultRetryMs at 120000 the base is 2, so successive delays are 2, 4, 8, 16
             // minutes and so on. The base comes from integer division, so a default that is not a
             // whole number of minutes is truncated first.
-            int exp = (int)Math.Pow(DefaultRetryMs / 60000, this._deviceRegStaggerExp);
+            int retryMinutes = (int)Math.Pow(DefaultRetryMs / 60000, this._deviceRegStaggerExp);
 
             // The exponent stops growing once the result reaches 720 minutes. From then on every
             // delay is 2^10 = 1024 minutes capped to 720, and the exponent is never large enough
             // to overflow the cast.
-            if (exp < MaxRetryMinutes)
+            if (retryMinutes < MaxRetryMinutes)
             {
                 // Reading this property is not free: it advances the exponent, so each read
                 // returns the next, longer delay.
@@ -914,7 +913,7 @@ public sealed class SaAutoConfigPlugin
             }
 
             // The result is capped at 720 minutes, which is 43,200,000 ms and fits in an int.
-            return (Math.Min(exp, MaxRetryMinutes) * 60000);
+            return Math.Min(retryMinutes, MaxRetryMinutes) * 60000;
         }
     }
 
@@ -925,14 +924,14 @@ public sealed class SaAutoConfigPlugin
             // This uses the same doubling as the device registration retry: 2, 4, 8 minutes and so
             // on, up to 720. It has its own exponent, so the two retry sequences advance
             // independently, and nothing shown resets this one.
-            int exp = (int)Math.Pow(DefaultRetryMs / 60000, this._regIdLoaderStaggerExp);
+            int retryMinutes = (int)Math.Pow(DefaultRetryMs / 60000, this._regIdLoaderStaggerExp);
 
-            if (exp < MaxRetryMinutes)
+            if (retryMinutes < MaxRetryMinutes)
             {
                 _regIdLoaderStaggerExp += 1;
             }
 
-            return (Math.Min(exp, MaxRetryMinutes) * 60000);
+            return Math.Min(retryMinutes, MaxRetryMinutes) * 60000;
         }
     }
 }
