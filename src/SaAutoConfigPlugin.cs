@@ -37,17 +37,17 @@ public sealed class SaAutoConfigPlugin
     private IClientProxyApi _saClientApi;
 
     /// <summary>
-    /// Plugin name for the SA plugin.
+    /// Plugin id of the SA client plugin.
     /// </summary>
     private const string SAClientProxyApiPluginId = "{e94e0a47-afd9-411a-b95b-7e3c7e42dabb}";
 
     /// <summary>
-    /// Represents the default valoe for the registration id fetch retry. it is 2 minutes.
+    /// Represents the default value for the registration id fetch retry. it is 2 minutes.
     /// </summary>
     private static readonly int DefaultRetryMs = 120000;
 
     /// <summary>
-    /// Represents the maximum retry interval for registraiton id fetch retry and device registratrion retry.
+    /// Represents the maximum retry interval for registration id fetch retry and device registration retry.
     /// </summary>
     private static readonly int MaxRetryMinutes = 720;
 
@@ -174,7 +174,7 @@ public sealed class SaAutoConfigPlugin
     /// </summary>
     /// <returns>AgentPluginInfo representing this plugin</returns>
     /// <remarks>
-    /// This methodis public since it needs to overrided to not reference
+    /// This method is public since it needs to be overridden to not reference
     /// the manifest resources.
     /// </remarks>
     public override AgentPluginInfo GetAgentPluginInfo()
@@ -197,7 +197,7 @@ public sealed class SaAutoConfigPlugin
     }
 
     /// <summary>
-    /// Event handler for the device manager reading.
+    /// Event handler for the device manager ready event.
     /// </summary>
     /// <param name="sender">The event sender.</param>
     /// <param name="e">The event arguments.</param>
@@ -295,7 +295,7 @@ public sealed class SaAutoConfigPlugin
     }
 
     /// <summary>
-    /// Sets the current manager sate
+    /// Sets the current manager state
     /// </summary>
     /// <param name="state">The manager state to set</param>
     private void SetManagerState(ManagerState state)
@@ -333,7 +333,7 @@ public sealed class SaAutoConfigPlugin
     }
 
     /// <summary>
-    /// Clears the service start retry timer if it is running
+    /// Clears the device registration retry timer if it is running
     /// </summary>
     private void ClearRetryTimer()
     {
@@ -354,7 +354,7 @@ public sealed class SaAutoConfigPlugin
     }
 
     /// <summary>
-    /// Sets up the the retry timer for the device settings if 
+    /// Sets up the retry timer for the device settings.
     /// </summary>
     private void SetRetryTimer()
     {
@@ -380,8 +380,8 @@ public sealed class SaAutoConfigPlugin
     }
 
     /// <summary>
-    /// Used with the SetRetryTimer method, this method handles the math of calculated the exponential 
-    /// retryance at the minute level with a minimum of 2 and cap of 720. 
+    /// Used with the SetRetryTimer method, this method handles the math of the exponential 
+    /// retry time at the minute level with a minimum of 2 and cap of 720. 
     /// </summary>
     private double GetRetryTimeLength()
     {
@@ -432,7 +432,7 @@ public sealed class SaAutoConfigPlugin
     }
 
     /// <summary>
-    /// Clears the service start retry timer if it is running
+    /// Clears the registration ID fetch timer if it is running
     /// </summary>
     private void ClearRegistrationIdRetryTimer()
     {
@@ -519,7 +519,7 @@ public sealed class SaAutoConfigPlugin
             }
         }
 
-        // notify out inventory
+        // notify our inventory
         this.NotifyInventory();
     }
 
