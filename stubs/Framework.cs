@@ -230,7 +230,7 @@ namespace Torritix.Client.Framework.Helper
         {
             using (var key = hive.CreateSubKey(path))
             {
-                key.SetValue(name, value ?? string.Empty);
+                key.SetValue(name, value);
             }
         }
 
@@ -238,14 +238,7 @@ namespace Torritix.Client.Framework.Helper
         {
             using (var key = hive.OpenSubKey(path, true))
             {
-                if (key != null)
-                {
-                    key.DeleteValue(name, throwOnMissing);
-                }
-                else if (throwOnMissing)
-                {
-                    throw new ArgumentException($"Registry key {path} does not exist.");
-                }
+                key?.DeleteValue(name, throwOnMissing);
             }
         }
     }
