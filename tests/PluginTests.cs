@@ -199,7 +199,8 @@ namespace Tests
                 Rig.WaitFor(() => rig.Cached("Name") == "Fabrikam");
                 Assert.Equal("2222", rig.Plugin.RegistrationId);
                 Assert.Contains("Fresh registration asked for by ValidateSARegistrationID.", rig.Log);
-                Assert.True(rig.DeviceManager.IsRegistered);
+                // The name is cached before the device manager registers, on the timer's thread.
+                Rig.WaitFor(() => rig.DeviceManager.IsRegistered);
             }
         }
 
